@@ -235,7 +235,7 @@ namespace DallaVel
             Logger.LogInfo("PLAYER SETTINGS TAB + PHYSICAL ROTATION ONLY: weapon positions remain unchanged. Profiles are shared between hands; old position and keyboard entries are ignored.");
             harmony = new HarmonyLib.Harmony("tordatro.weaponadjustment");
             // Installs every patch class in this assembly under the id given above; OnDestroy
-            // removes them with UnpatchSelf.
+            // removes them with UnpatchAll.
             harmony.PatchAll(Assembly.GetExecutingAssembly());
             Logger.LogInfo("Weapon Adjustment loaded; waiting for verified TordaTro connection.");
         }
@@ -1550,7 +1550,7 @@ namespace DallaVel
         private void OnDestroy()
         {
             Disconnect();
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             Instance = null;
         }
 

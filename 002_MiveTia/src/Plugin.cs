@@ -136,7 +136,7 @@ namespace MiveTia
       {
         verified = false;
         Logger.LogError("Loadout menu patch failed. Disabled: " + exception);
-        harmony.UnpatchSelf();
+        harmony.UnpatchAll(harmony.Id);
       }
     }
 

@@ -408,7 +408,7 @@ namespace CaltaTro
         {
             // Removes every patch this plugin applied and clears Instance, so any hook still
             // firing returns early.
-            OnTordaTro = false; if (harmony != null) harmony.UnpatchSelf(); Instance = null;
+            OnTordaTro = false; if (harmony != null) harmony.UnpatchAll(harmony.Id); Instance = null;
         }
     }
 

@@ -218,7 +218,7 @@ namespace OrbusSellPriceFix
         {
             // Prices are put back before unpatching, so the item table is left as it was found.
             RestoreOriginalPrices();
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             Instance = null;
         }
     }

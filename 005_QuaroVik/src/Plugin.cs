@@ -94,7 +94,7 @@ namespace QuaroVik
             {
                 verifiedConnection = false;
                 Logger.LogError("Harmony setup failed; correction disabled: " + e);
-                if (harmony != null) harmony.UnpatchSelf();
+                if (harmony != null) harmony.UnpatchAll(harmony.Id);
             }
         }
 
@@ -348,7 +348,7 @@ namespace QuaroVik
         {
             verifiedConnection = false;
             ClearHistories();
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             Instance = null;
         }
 

@@ -189,7 +189,7 @@ namespace ObreVia
         private void OnDestroy()
         {
             SetEnabled(false);
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             Instance = null;
         }
     }
