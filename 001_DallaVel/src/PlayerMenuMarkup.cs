@@ -62,11 +62,12 @@ namespace DallaVel {
 <li class='compact option pf-weapon-choice' id='pf-choice-gun' onmousedown='pfSelectGun' style='display: inline-block; width: 104px; height: 33px; font-size: 18px; text-align: center; padding: 7px 0px 0px 0px; margin: 3px 9px 3px 0px; border: 2px solid #454545;'>Gun</li>
 </ul>
 <h4 style='margin: 7px 0px 4px 0px; font-size: 16px;'>Physical grip rotation</h4>
-<ul class='menu-list' style='height: 107px; margin: 0px; padding: 0px;'>
+<ul class='menu-list' style='height: 160px; margin: 0px; padding: 0px;'>
 <li class='compact option' onmousedown='pfStart' style='display: inline-block; width: 216px; height: 33px; font-size: 18px; padding: 7px 0px 0px 9px; margin: 3px 10px 3px 0px; border: 2px solid #454545;'>Start Calibration</li>
 <li class='compact option' onmousedown='pfSave' style='display: inline-block; width: 216px; height: 33px; font-size: 18px; padding: 7px 0px 0px 9px; margin: 3px 0px 3px 0px; border: 2px solid #454545;'>Save Rotation</li>
 <li class='compact option' onmousedown='pfCancel' style='display: inline-block; width: 216px; height: 33px; font-size: 18px; padding: 7px 0px 0px 9px; margin: 3px 10px 3px 0px; border: 2px solid #454545;'>Cancel</li>
 <li class='compact option' onmousedown='pfResetSelected' style='display: inline-block; width: 216px; height: 33px; font-size: 18px; padding: 7px 0px 0px 9px; margin: 3px 0px 3px 0px; border: 2px solid #454545;'>Reset Selected</li>
+<li class='compact option' onmousedown='pfResetAll' style='display: inline-block; width: 216px; height: 33px; font-size: 18px; padding: 7px 0px 0px 9px; margin: 3px 10px 3px 0px; border: 2px solid #454545;'>Reset All</li>
 </ul>
 <p id='tordatro-calibration-status' style='margin-top: 5px; font-size: 14px;'>Select a weapon, Start, rotate its controller, then Save with your other hand.</p>
 </div>
@@ -132,6 +133,10 @@ function pfCancel(e:UIEvent) {
 function pfResetSelected(e:UIEvent) {
     InterfaceAPI.PCI().SendMessage('TordaTroResetCalibration');
     pfStatus('Reset requested for selected weapon.');
+}
+function pfResetAll(e:UIEvent) {
+    InterfaceAPI.PCI().SendMessage('TordaTroResetAllCalibrations');
+    pfStatus('Reset requested for every weapon.');
 }
 ";
 

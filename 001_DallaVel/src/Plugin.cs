@@ -599,8 +599,9 @@ namespace DallaVel
         }
 
         // Do not clone the menu; insert our tab into the existing overlay/tab/page hierarchy.
-        internal static string InjectPlayerMenuText(string originalHtml)
+        internal static string InjectPlayerMenuText(TextAsset asset)
         {
+            string originalHtml = asset == null ? null : asset.text;
             // The marker string makes injection idempotent: HTML that already contains the tab is
             // returned unchanged.
             if (Instance == null || !Instance.Active || string.IsNullOrEmpty(originalHtml) ||

@@ -81,8 +81,10 @@ namespace MiveTia
         }
     }
 
+    // Ordered before the Weapon Adjustment transpiler, which replaces each TextAsset.text read
+    // with its own call; running first, this one still finds the reads to follow with InjectMenu.
     [HarmonyPatch(typeof(MagicalActual.PlayerCharacter), "InitMenu")]
-    [HarmonyAfter("tordatro.weaponadjustment")]
+    [HarmonyBefore("tordatro.weaponadjustment")]
     internal static class PlayerMenuPatch
     {
         private static void Prefix(MagicalActual.PlayerCharacter __instance)

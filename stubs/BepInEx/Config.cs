@@ -1,8 +1,8 @@
 /*
  * Stand-in for the BepInEx configuration file: each plugin's settings live in
  * <ConfigPath>/<GUID>.cfg as [Section] headers and Key = Value lines. Bind returns the value saved
- * in the file, or the default; Save writes every bound entry; setting a value saves the file while
- * SaveOnConfigSet is on.
+ * in the file, or the default; Save writes every bound entry; binding a new entry or setting a
+ * value saves the file while SaveOnConfigSet is on.
  */
 using System;
 using System.Collections.Generic;
@@ -85,6 +85,7 @@ namespace BepInEx.Configuration
             }
             ConfigEntry<T> entry = new ConfigEntry<T>(this, value) { Section = section, Key = key, Description = description };
             entries.Add(entry);
+            if (text == null && SaveOnConfigSet) Save();
             return entry;
         }
 
