@@ -29,13 +29,13 @@ namespace UnityEngine
             Time.frameCount++;
             Time.unscaledTime += seconds;
             Time.realtimeSinceStartup += seconds;
-            Run("FixedUpdate");
             foreach (MonoBehaviour behaviour in Live())
             {
                 if (behaviour.started || !IsLive(behaviour)) continue;
                 behaviour.started = true;
                 behaviour.Call("Start");
             }
+            Run("FixedUpdate");
             Run("Update");
             Run("LateUpdate");
         }
