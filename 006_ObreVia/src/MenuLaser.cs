@@ -136,7 +136,7 @@ namespace ObreVia
         private static void EnsureResolver()
         {
             var current = PowerUI.Input.OnResolve3D;
-            if (current == installedResolver) return;
+            if (current != null && current == installedResolver) return;
 
             PowerUI.Input.OnResolve3D = ResolveLaserHitAndChain;
             // Stores the delegate as PowerUI now holds it, which the next call compares against.

@@ -172,9 +172,10 @@ namespace UnityEngine
             if (type == typeof(RectTransform) || type == typeof(Transform))
             {
                 RectTransform rect = new RectTransform();
+                int index = components.IndexOf(transform);
                 rect.CopyFrom(transform);
                 rect.gameObject = this;
-                components[components.IndexOf(transform)] = rect;
+                components[index] = rect;
                 return rect;
             }
             Component component = (Component)Activator.CreateInstance(type, true);
