@@ -169,7 +169,7 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            if (type == typeof(RectTransform) || type == typeof(Transform))
+            if (type == typeof(RectTransform))
             {
                 RectTransform rect = new RectTransform();
                 int index = components.IndexOf(transform);
