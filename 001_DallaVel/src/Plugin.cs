@@ -750,15 +750,18 @@ namespace DallaVel
         }
 
         /// <summary>
-        /// Zeroes all profiles, restores first-captured poses for modified transforms, and clears
-        /// the modified set. Each bound slot then goes through Apply's zero-offset branch, and the
-        /// cleared sent flags make the next sync send the zero offsets.
+        /// Zeroes all profiles, restores each modified transform to its bound hand's base pose (or
+        /// else its first-captured pose), and clears the modified set. Each bound slot then goes
+        /// through Apply's zero-offset branch, and the cleared sent flags make the next sync send
+        /// the zero offsets.
         /// </summary>
         internal bool ResetAllCalibrations()
         {
             if (!Active) return false;
             if (physicalActive) CancelCalibration();
             foreach (Slot slot in slots.Values) slot.Pose.Rotation = Vector3.zero;
+            foreach (Slot slot in slots.Values)
+                if (slot.Transform != null) RestoreBaseline(slot.Transform.gameObject);
             foreach (var entry in originalPoses)
             {
                 if (entry.Key == null || !modifiedByPlugin.Contains(entry.Key)) continue;
@@ -937,6 +940,9 @@ namespace DallaVel
         private void Apply(Slot slot)
         {
             if (!SlotIsCurrent(slot) || !originalPoses.ContainsKey(slot.Transform)) return;
+            // A just-switched weapon has no base pose for its new hand until it has settled.
+            int settlingUntil;
+            if (handSettlingUntil.TryGetValue(slot.Transform, out settlingUntil) && Time.frameCount < settlingUntil) return;
             if (slot.Id.StartsWith("Bow_", StringComparison.Ordinal) && IsBowNocked())
             {
                 RestoreBowNativeForShot(slot);
@@ -1517,6 +1523,8 @@ namespace DallaVel
         private void Disconnect()
         {
             CancelCalibration();
+            foreach (Slot slot in slots.Values)
+                if (slot.Transform != null) RestoreBaseline(slot.Transform.gameObject);
             foreach (var entry in originalPoses)
             {
                 if (entry.Key == null || !modifiedByPlugin.Contains(entry.Key)) continue;
