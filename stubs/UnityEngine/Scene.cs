@@ -94,10 +94,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -209,13 +205,6 @@ namespace UnityEngine
             foreach (Component component in components)
                 if (component is T) return (T)(object)component;
             return default(T);
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (Component component in components)
-                if (type.IsInstanceOfType(component)) return component;
-            return null;
         }
 
         public Component GetComponent(string type)
