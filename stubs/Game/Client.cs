@@ -26,15 +26,15 @@ namespace ExtUI
         private static Dictionary<int, InventoryItem> ItemDatabase()
         {
             Dictionary<int, InventoryItem> items = new Dictionary<int, InventoryItem>();
-            items[1] = new InventoryItem(new BaseItem(1, "Apprentice Wand", "classweapon", "weapon", "Runemage"), 40);
-            items[2] = new InventoryItem(new BaseItem(2, "Iron Sword", "classweapon", "weapon", "Swordboard"), 45);
-            items[3] = new InventoryItem(new BaseItem(3, "Oak Bow", "classweapon", "weapon", "Archer"), 42);
-            items[4] = new InventoryItem(new BaseItem(4, "Leather Cap", "armor", "head", ""), 12);
-            items[5] = new InventoryItem(new BaseItem(5, "Leather Vest", "armor", "chest", ""), 18);
-            items[6] = new InventoryItem(new BaseItem(6, "Leather Boots", "armor", "feet", ""), 10);
-            items[7] = new InventoryItem(new BaseItem(7, "Silver Ring", "jewelry", "ring", ""), 30);
-            items[8] = new InventoryItem(new BaseItem(8, "Iron Helm", "armor", "head", ""), 25);
-            items[9] = new InventoryItem(new BaseItem(9, "Health Potion", "consumable", "", ""), 5);
+            items[1] = new InventoryItem(new BaseItem(1, "classweapon", "weapon", "Runemage"), 40);
+            items[2] = new InventoryItem(new BaseItem(2, "classweapon", "weapon", "Swordboard"), 45);
+            items[3] = new InventoryItem(new BaseItem(3, "classweapon", "weapon", "Archer"), 42);
+            items[4] = new InventoryItem(new BaseItem(4, "armor", "head", ""), 12);
+            items[5] = new InventoryItem(new BaseItem(5, "armor", "chest", ""), 18);
+            items[6] = new InventoryItem(new BaseItem(6, "armor", "feet", ""), 10);
+            items[7] = new InventoryItem(new BaseItem(7, "jewelry", "ring", ""), 30);
+            items[8] = new InventoryItem(new BaseItem(8, "armor", "head", ""), 25);
+            items[9] = new InventoryItem(new BaseItem(9, "consumable", "", ""), 5);
             return items;
         }
 
@@ -74,33 +74,27 @@ namespace ExtUI
 
     public static class CharacterSelect
     {
-        public static bool connected;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void ConnectedToServer()
         {
-            connected = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LeftServer()
         {
-            connected = false;
         }
     }
 
     public sealed class BaseItem
     {
         public int id;
-        public string name;
         public string type;
         public string slot;
         public string reqclass;
 
-        public BaseItem(int id, string name, string type, string slot, string reqclass)
+        public BaseItem(int id, string type, string slot, string reqclass)
         {
             this.id = id;
-            this.name = name;
             this.type = type;
             this.slot = slot;
             this.reqclass = reqclass;
