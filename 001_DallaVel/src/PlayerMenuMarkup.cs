@@ -151,9 +151,9 @@ function pfResetAll(e:UIEvent) {
             // there.
             insertAt += "        </div>\n".Length;
             html = html.Insert(insertAt, page);
-            // Puts the functions before every closing script tag, so the page's handler names
-            // resolve when the markup has at least one script block.
-            html = html.Replace(scriptEnd, scriptFunctions + "\n" + scriptEnd);
+            // Puts the functions before the first closing script tag, so the page's handler names
+            // resolve once when the markup has at least one script block.
+            html = html.Insert(html.IndexOf(scriptEnd, StringComparison.Ordinal), scriptFunctions + "\n");
             return html;
         }
     }

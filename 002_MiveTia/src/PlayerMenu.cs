@@ -28,7 +28,7 @@ namespace MiveTia
             }
 
             const string anchor = "document.getElementById(\"equipment-container\").innerHtml = html;";
-            // The panel attaches to the container assignment and the handlers go before the
+            // The panel attaches to the container assignment and the handlers go before the first
             // closing script tag, so both must exist.
             if (html.IndexOf(anchor, StringComparison.Ordinal) < 0 || html.IndexOf("</script>", StringComparison.Ordinal) < 0)
             {
@@ -55,7 +55,8 @@ namespace MiveTia
             html = html.Replace(anchor, replacement);
             // Handler names must match the panel's onmousedown values, and the message strings
             // must match LoadoutMenuReceiver's method names.
-            return html.Replace("</script>", "\nfunction pfLoadoutSave(e:UIEvent) {\n    InterfaceAPI.PCI().SendMessage('TordaTroSaveLoadout');\n    document.getElementById('tordatro-loadout-status').innerHtml = 'Save requested.';\n    InterfaceAPI.PlayUISound(2);\n}\nfunction pfLoadoutRestore(e:UIEvent) {\n    InterfaceAPI.PCI().SendMessage('TordaTroRestoreLoadout');\n    document.getElementById('tordatro-loadout-status').innerHtml = 'Restore requested. Missing gear is skipped.';\n    InterfaceAPI.PlayUISound(2);\n}\n</script>");
+            // Only the first closing script tag gets them, so each handler is defined once.
+            return html.Insert(html.IndexOf("</script>", StringComparison.Ordinal), "\nfunction pfLoadoutSave(e:UIEvent) {\n    InterfaceAPI.PCI().SendMessage('TordaTroSaveLoadout');\n    document.getElementById('tordatro-loadout-status').innerHtml = 'Save requested.';\n    InterfaceAPI.PlayUISound(2);\n}\nfunction pfLoadoutRestore(e:UIEvent) {\n    InterfaceAPI.PCI().SendMessage('TordaTroRestoreLoadout');\n    document.getElementById('tordatro-loadout-status').innerHtml = 'Restore requested. Missing gear is skipped.';\n    InterfaceAPI.PlayUISound(2);\n}\n");
         }
     }
 

@@ -237,8 +237,9 @@ namespace ObreVia
         }
 
         /// <summary>
-        /// For PowerUI, it releases any earlier press, sets this laser as owner with this hit so
-        /// the resolver answers with it, and sends mouse down; mouse up follows on trigger release.
+        /// For PowerUI, unless the other hand still holds a PowerUI press, it releases any earlier
+        /// press, sets this laser as owner with this hit so the resolver answers with it, and sends
+        /// mouse down; mouse up follows on trigger release.
         /// Other colliders get an IPointerClickHandler call, or failing that a ClickButton message.
         /// Both paths end with a haptic pulse.
         /// </summary>
@@ -246,6 +247,8 @@ namespace ObreVia
         {
             if (powerUi)
             {
+                // A press the other hand still holds keeps the resolver until its mouse up.
+                if (overrideOwner != null && overrideOwner != this && overrideOwner.powerUiDown) return;
                 ReleasePowerUi();
                 overrideOwner = this;
                 overrideHit = hit;
