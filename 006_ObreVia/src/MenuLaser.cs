@@ -241,7 +241,7 @@ namespace ObreVia
         /// press, sets this laser as owner with this hit so the resolver answers with it, and sends
         /// mouse down; mouse up follows on trigger release.
         /// Other colliders get an IPointerClickHandler call, or failing that a ClickButton message.
-        /// Both paths end with a haptic pulse.
+        /// Both paths end with a haptic pulse; a refused PowerUI click gets none.
         /// </summary>
         private void ClickMenu(RaycastHit hit, bool powerUi)
         {
