@@ -46,8 +46,8 @@ namespace DallaVel
         /// Reflected private fields of Runemage. If a field is missing the FieldInfo is null: a
         /// missing wandTip only skips tip sync, while a missing myEntity disables all wand sync.
         /// </summary>
-        private static readonly FieldInfo RunemageTipField = typeof(Runemage).GetField("wandTip", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        private static readonly FieldInfo RunemageEntityField = typeof(Runemage).GetField("myEntity", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+        private static readonly FieldInfo RunemageTipField = typeof(Runemage).GetField("wandTip", AnyField);
+        private static readonly FieldInfo RunemageEntityField = typeof(Runemage).GetField("myEntity", AnyField);
         /// <summary>
         /// Ids are "&lt;Type&gt;_&lt;Hand&gt;". RefreshIfNeeded splits on '_' and treats anything
         /// other than "Right" as the left controller; for Wand, Sword and Shield the type part is
