@@ -1271,17 +1271,17 @@ namespace DallaVel
         {
             // Gun is read from Orbhealer.leftBow and Bow from Archer.thisBow; the owner must exist
             // under PlayerRigv3/Avatar and be active.
-            string archerName = kind == "Gun" ? "Orbhealer" : "Archer";
+            string ownerName = kind == "Gun" ? "Orbhealer" : "Archer";
             string fieldName = kind == "Bow" ? "thisBow" : "leftBow"; // Archer's bow is thisBow; Orbhealer's is leftBow.
-            Transform avatarArcher = rig.Find("Avatar/" + archerName);
-            if (avatarArcher == null || !avatarArcher.gameObject.activeInHierarchy) return null;
-            Component archer = avatarArcher.GetComponent(archerName);
-            if (archer == null || !archer.gameObject.activeInHierarchy) return null;
-            Transform weapon = FindTransformField(archer, fieldName);
+            Transform avatarOwner = rig.Find("Avatar/" + ownerName);
+            if (avatarOwner == null || !avatarOwner.gameObject.activeInHierarchy) return null;
+            Component owner = avatarOwner.GetComponent(ownerName);
+            if (owner == null || !owner.gameObject.activeInHierarchy) return null;
+            Transform weapon = FindTransformField(owner, fieldName);
             if (weapon == null || !weapon.gameObject.activeInHierarchy)
             {
-                string missingKey = archerName + "." + fieldName;
-                if (missingWeaponFieldLogged.Add(missingKey)) Logger.LogWarning("Could not locate " + archerName + "." + fieldName + "; " + kind + " calibration will remain inactive until equipped.");
+                string missingKey = ownerName + "." + fieldName;
+                if (missingWeaponFieldLogged.Add(missingKey)) Logger.LogWarning("Could not locate " + ownerName + "." + fieldName + "; " + kind + " calibration will remain inactive until equipped.");
                 return null;
             }
             // Walks up the ancestors looking for the controller named after this slot's hand, so a
@@ -1297,7 +1297,7 @@ namespace DallaVel
             // scan finds the weapon under the matching controller.
             string key = kind + " / " + hand + " / " + weapon.parent.name;
             if (unusualWeaponParentLogged.Add(key))
-                LogVerbose("Found " + archerName + "." + fieldName + " under " + weapon.parent.name + "; waiting for controller attachment for " + hand + ".");
+                LogVerbose("Found " + ownerName + "." + fieldName + " under " + weapon.parent.name + "; waiting for controller attachment for " + hand + ".");
             return null; // TwoHand may need one frame after activation to attach under a controller.
         }
 
