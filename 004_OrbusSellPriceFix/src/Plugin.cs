@@ -179,8 +179,8 @@ namespace OrbusSellPriceFix
             // decides: a colon after any closing bracket means an explicit port. "host:3001"
             // yields 3001 and fails against 3000, while "host" or "[::1]" falls back to the
             // configured port and passes.
-            int configured = authority.LastIndexOf(':') > authority.LastIndexOf(']') ? uri.Port : allowedPort.Value;
-            return configured == allowedPort.Value;
+            int suppliedPort = authority.LastIndexOf(':') > authority.LastIndexOf(']') ? uri.Port : allowedPort.Value;
+            return suppliedPort == allowedPort.Value;
         }
 
         private static Dictionary<int, int> LoadPrices(string path)
